@@ -249,7 +249,7 @@ class Moteur : IDisposable
         if (Reglages.PauseApplis)
         {
             var h = GetForegroundWindow();
-            if (h != nint.Zero && !IsIconic(h))
+            if (h != IntPtr.Zero && !IsIconic(h))
             {
                 var classe = new StringBuilder(64);
                 GetClassName(h, classe, 64);

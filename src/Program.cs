@@ -1,6 +1,4 @@
 using System.Threading;
-using FondsEcranFacile.Fonds;
-using FondsEcranFacile.Interface;
 
 namespace FondsEcranFacile;
 
