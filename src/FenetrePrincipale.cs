@@ -18,6 +18,34 @@ class FenetrePrincipale : Form
     /// </summary>
     private bool fermetureVraie;
 
+    /// <summary>
+    /// Script ajouté à chaque document, l'interface comme les fonds : window.__fondPause et
+    /// window.__fondVolume mettent la page en pause et règlent son volume.
+    /// </summary>
+    internal const string ScriptFond =
+        "(function(){\n" +
+        " if (window.__fondPause) return;\n" +
+        " var pause=false, attente=[], orig=window.requestAnimationFrame.bind(window), anims=[];\n" +
+        " window.requestAnimationFrame=function(cb){ if(pause){ attente.push(cb); return 0; } return orig(cb); };\n" +
+        " window.__fondPause=function(p){\n" +
+        "  if (p===pause) return; pause=p;\n" +
+        "  document.querySelectorAll('video,audio').forEach(function(m){\n" +
+        "   if(p){ if(!m.paused){ m.dataset.fp='1'; m.pause(); } }\n" +
+        "   else if(m.dataset.fp){ delete m.dataset.fp; m.play().catch(function(){}); }\n" +
+        "  });\n" +
+        "  try{\n" +
+        "   if(p){ anims=document.getAnimations().filter(function(a){return a.playState==='running';}); anims.forEach(function(a){a.pause();}); }\n" +
+        "   else { anims.forEach(function(a){a.play();}); anims=[]; }\n" +
+        "  }catch(e){}\n" +
+        "  if(!p){ var l=attente.splice(0); l.forEach(function(cb){ orig(cb); }); }\n" +
+        "  window.dispatchEvent(new CustomEvent('fondpause',{detail:p}));\n" +
+        " };\n" +
+        " window.__fondVolume=function(v){\n" +
+        "  window.__volume=v;\n" +
+        "  document.querySelectorAll('video,audio').forEach(function(m){ m.volume=Math.min(1,v/100); m.muted=(v===0); });\n" +
+        " };\n" +
+        "})();";
+
     [DllImport("dwmapi.dll")]
     private static extern int DwmSetWindowAttribute(nint h, int attr, ref int val, int taille);
 
@@ -68,29 +96,7 @@ class FenetrePrincipale : Form
             CoreWebView2HostResourceAccessKind.Allow);
         // The script runs in every document before page scripts, and the __fondPause check keeps a
         // second run from wrapping requestAnimationFrame twice.
-        await wv.AddScriptToExecuteOnDocumentCreatedAsync(
-            "(function(){\n" +
-            " if (window.__fondPause) return;\n" +
-            " var pause=false, attente=[], orig=window.requestAnimationFrame.bind(window), anims=[];\n" +
-            " window.requestAnimationFrame=function(cb){ if(pause){ attente.push(cb); return 0; } return orig(cb); };\n" +
-            " window.__fondPause=function(p){\n" +
-            "  if (p===pause) return; pause=p;\n" +
-            "  document.querySelectorAll('video,audio').forEach(function(m){\n" +
-            "   if(p){ if(!m.paused){ m.dataset.fp='1'; m.pause(); } }\n" +
-            "   else if(m.dataset.fp){ delete m.dataset.fp; m.play().catch(function(){}); }\n" +
-            "  });\n" +
-            "  try{\n" +
-            "   if(p){ anims=document.getAnimations().filter(function(a){return a.playState==='running';}); anims.forEach(function(a){a.pause();}); }\n" +
-            "   else { anims.forEach(function(a){a.play();}); anims=[]; }\n" +
-            "  }catch(e){}\n" +
-            "  if(!p){ var l=attente.splice(0); l.forEach(function(cb){ orig(cb); }); }\n" +
-            "  window.dispatchEvent(new CustomEvent('fondpause',{detail:p}));\n" +
-            " };\n" +
-            " window.__fondVolume=function(v){\n" +
-            "  window.__volume=v;\n" +
-            "  document.querySelectorAll('video,audio').forEach(function(m){ m.volume=Math.min(1,v/100); m.muted=(v===0); });\n" +
-            " };\n" +
-            "})();");
+        await wv.AddScriptToExecuteOnDocumentCreatedAsync(ScriptFond);
 
         // Handlers are attached before Navigate so that the first messages from the page are not
         // lost.
