@@ -192,7 +192,8 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             base.OnPaint(e);
             TextRenderer.DrawText(e.Graphics, CoreWebView2?.Source ?? "", Font, ClientRectangle,
-                Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
+                Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak
+                | TextFormatFlags.NoPrefix);
         }
     }
 }
