@@ -9,8 +9,8 @@ using Microsoft.Web.WebView2.WinForms;
 namespace FondsEcranFacile.Tests;
 
 /// <summary>
-/// Lance le programme par son Main sur un fil à lui, avec un dossier de données temporaire, lui
-/// passe les messages de la page de l'interface et lit ce que ses vues écrivent.
+/// Lance le programme par son Main, sur le fil d'interface des tests et avec un dossier de données
+/// temporaire ; lui passe les messages de la page de l'interface et lit ce que ses vues écrivent.
 /// </summary>
 sealed class Programme : IDisposable
 {
