@@ -20,23 +20,16 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2EnvironmentOptions
     {
-        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments)
-        {
-            AdditionalBrowserArguments = additionalBrowserArguments;
-        }
-
-        public string AdditionalBrowserArguments { get; }
+        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments) { }
     }
 
     public class CoreWebView2Environment
     {
-        public string UserDataFolder { get; private set; }
-
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder,
             string userDataFolder, CoreWebView2EnvironmentOptions options)
         {
             Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
+            return Task.FromResult(new CoreWebView2Environment());
         }
     }
 
@@ -83,7 +76,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
         /// <summary>L'adresse montrée.</summary>
-        public string Source { get; private set; } = "about:blank";
+        internal string Source { get; private set; } = "about:blank";
         public Dictionary<string, string> HostNameMappings { get; } = new Dictionary<string, string>();
         public List<string> DocumentScripts { get; } = new List<string>();
 
