@@ -22,11 +22,11 @@ sealed class Programme : IDisposable
 
     static Programme()
     {
-        // Avant tout accès à Dossiers et au registre : le dossier de données et le registre de Mono.
+        // Avant tout accès à Dossiers : le dossier de données. La clé Run, que Windows a toujours,
+        // est faite dans le registre de Mono, qui reste celui de l'utilisateur.
         var racine = Path.Combine(Path.GetTempPath(), "fonds-tests-" + Process.GetCurrentProcess().Id);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", racine);
-        Environment.SetEnvironmentVariable("HOME", racine);
-        Directory.CreateDirectory(Path.Combine(racine, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run"));
+        Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run").Dispose();
         Console.SetOut(sortie);
         var fil = new Thread(() => { foreach (var travail in travaux.GetConsumingEnumerable()) travail(); })
             { IsBackground = true };
