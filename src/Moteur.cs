@@ -23,6 +23,7 @@ class Moteur : IDisposable
     private readonly System.Windows.Forms.Timer surveillance = new() { Interval = 1000 };
     private readonly System.Windows.Forms.Timer reconstruire = new() { Interval = 1500 };
     private readonly Control invoqueur;
+    private readonly EventHandler changementAffichage;
 
     private static Task<CoreWebView2Environment>? envPartage;
 
@@ -35,9 +36,10 @@ class Moteur : IDisposable
         reconstruire.Tick += async (_, _) => { reconstruire.Stop(); await Reconstruire(); };
         // SystemEvents raises on its own thread; BeginInvoke moves the restart onto the UI thread,
         // and restarting the timer merges several quick changes into one rebuild 1.5 s after the
-        // last.
-        Microsoft.Win32.SystemEvents.DisplaySettingsChanged += (_, _) =>
+        // last. The handler is kept so that Dispose can remove it from the static event.
+        changementAffichage = (_, _) =>
             invoqueur.BeginInvoke(() => { reconstruire.Stop(); reconstruire.Start(); });
+        Microsoft.Win32.SystemEvents.DisplaySettingsChanged += changementAffichage;
     }
 
     /// Un seul processus navigateur pour tous les fonds et pour l'interface :
@@ -322,7 +324,9 @@ class Moteur : IDisposable
 
     public void Dispose()
     {
+        Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= changementAffichage;
         surveillance.Stop();
+        reconstruire.Stop();
         foreach (var f in fenetres.Values) { f.Close(); f.Dispose(); }
         fenetres.Clear();
         Bureau.RedessinerFondWindows();
