@@ -92,7 +92,7 @@ class FenetrePrincipale : Form
         wv.Settings.IsZoomControlEnabled = false;
         // The content folder is served under this virtual host name so that pages load over a
         // normal address.
-        wv.SetVirtualHostNameToFolderMapping("fonds.facile", Dossiers.Contenu,
+        wv.SetVirtualHostNameToFolderMapping(Dossiers.Hote, Dossiers.Contenu,
             CoreWebView2HostResourceAccessKind.Allow);
         // The script runs in every document before page scripts, and the __fondPause check keeps a
         // second run from wrapping requestAnimationFrame twice.
