@@ -73,7 +73,7 @@ internal static class Bureau
         SetParent(fenetre, hote.Parent);
 
         // Convertit le rectangle de l'écran en coordonnées client de l'hôte.
-        var r = new RECT { G = ecran.Left, H = ecran.Top, D = ecran.Right, B = ecran.Bottom };
+        var r = new RECT { Gauche = ecran.Left, Haut = ecran.Top, Droite = ecran.Right, Bas = ecran.Bottom };
         // Passing 2 maps the rectangle's two corners, turning screen coordinates into the host's
         // client coordinates, e.g. a screen at x=1920 on a host at x=0 stays at 1920.
         MapWindowPoints(IntPtr.Zero, hote.Parent, ref r, 2);
@@ -82,7 +82,7 @@ internal static class Bureau
         {
             // Nouvelle disposition : la fenêtre se place juste sous les icônes,
             // et le WorkerW passe tout au fond.
-            SetWindowPos(fenetre, hote.Icones, r.G, r.H, r.D - r.G, r.B - r.H,
+            SetWindowPos(fenetre, hote.Icones, r.Gauche, r.Haut, r.Droite - r.Gauche, r.Bas - r.Haut,
                 SWP_NOACTIVATE | SWP_SHOWWINDOW);
 
             if (hote.WorkerW != IntPtr.Zero)
@@ -96,7 +96,7 @@ internal static class Bureau
         {
             // Old layout: the WorkerW already sits behind the icons, so the z-order is left
             // untouched.
-            SetWindowPos(fenetre, IntPtr.Zero, r.G, r.H, r.D - r.G, r.B - r.H,
+            SetWindowPos(fenetre, IntPtr.Zero, r.Gauche, r.Haut, r.Droite - r.Gauche, r.Bas - r.Haut,
                 SWP_NOACTIVATE | SWP_NOZORDER | SWP_SHOWWINDOW);
         }
     }
@@ -165,7 +165,7 @@ internal static class Bureau
     private static extern bool SetLayeredWindowAttributes(IntPtr h, uint cle, byte alpha, uint flags);
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct RECT { public int G, H, D, B; }
+    private struct RECT { public int Gauche, Haut, Droite, Bas; }
 
     [DllImport("user32.dll")]
     private static extern int MapWindowPoints(IntPtr de, IntPtr vers, ref RECT pts, int n);

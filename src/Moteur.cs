@@ -230,7 +230,7 @@ class Moteur : IDisposable
     private static extern uint GetWindowThreadProcessId(nint h, out uint pid);
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct RECT { public int G, H, D, B; }
+    private struct RECT { public int Gauche, Haut, Droite, Bas; }
 
     /// Constamment sur le Bureau, donc jamais des « applications en cours ».
     private static readonly HashSet<string> ClassesBureau = new()
@@ -262,7 +262,7 @@ class Moteur : IDisposable
                     && pid != Environment.ProcessId
                     && GetWindowRect(h, out var r))
                 {
-                    var zone = Rectangle.FromLTRB(r.G, r.H, r.D, r.B);
+                    var zone = Rectangle.FromLTRB(r.Gauche, r.Haut, r.Droite, r.Bas);
                     // The screen is the one holding the largest part of the window, and at most
                     // one screen can be covered at a time.
                     var ecran = Screen.FromRectangle(zone);
