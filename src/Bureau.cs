@@ -31,7 +31,7 @@ internal static class Bureau
         }
 
         // Ancienne disposition : le WorkerW qui suit la fenêtre des icônes sert d'hôte.
-        IntPtr worker = IntPtr.Zero, ic = IntPtr.Zero;
+        IntPtr worker = IntPtr.Zero, icones = IntPtr.Zero;
         // Every top-level window is visited without stopping early, so if several hold a DefView
         // the last one found wins.
         EnumWindows((haut, _) =>
@@ -39,7 +39,7 @@ internal static class Bureau
             var iconesLoc = FindWindowEx(haut, IntPtr.Zero, "SHELLDLL_DefView", null);
             if (iconesLoc != IntPtr.Zero)
             {
-                ic = iconesLoc;
+                icones = iconesLoc;
                 // Searching from the null parent after "haut" returns the WorkerW that follows it
                 // in z-order.
                 worker = FindWindowEx(IntPtr.Zero, haut, "WorkerW", null);
@@ -48,7 +48,7 @@ internal static class Bureau
         }, IntPtr.Zero);
         // Falls back to Progman when no WorkerW exists, so Parent is never zero as long as Progman
         // was found.
-        return new Hote(worker != IntPtr.Zero ? worker : progman, ic, worker, Nouveau: false);
+        return new Hote(worker != IntPtr.Zero ? worker : progman, icones, worker, Nouveau: false);
     }
 
     public static void Attacher(IntPtr fenetre, Hote hote, System.Drawing.Rectangle ecran)
