@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using WinFormsApp = System.Windows.Forms.Application;
 
 namespace FondsEcranFacile;
 
@@ -158,7 +157,7 @@ class FenetrePrincipale : Form
         Envoyer(new
         {
             message = "etat",
-            version = WinFormsApp.ProductVersion.Split('+')[0],
+            version = Application.ProductVersion.Split('+')[0],
             fonds = Bibliotheque.Lister(),
             ecrans = Moteur.Ecrans(),
             affectations = fonds,
